@@ -5,10 +5,8 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
-using SmartPower.Service.Properties;
 using System.Windows.Forms;
 using System.ServiceModel;
-using SmartPower.Service.Enums;
 namespace SmartPower.Service
 {
     class Probe : IDisposable

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using SmartPower.Shared.Settings;
 
 namespace SmartPower.Service
 {
@@ -77,11 +79,15 @@ namespace SmartPower.Service
 
         private void SaveUptimeUsage(DateTime startTime, DateTime endTime)
         {
+            UserSettings.CreateProgramDataFolder();
+            File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"SmartPower\Usage.log"), "Uptime;" + startTime.ToString("yyyy-MM-dd HH:mm:ss") + ";" + endTime.ToString("yyyy-MM-dd HH:mm:ss") + Environment.NewLine);
         }
 
 
         private void SaveSleepTimeUsage(DateTime startTime, DateTime endTime)
         {
+            UserSettings.CreateProgramDataFolder();
+            File.AppendAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"SmartPower\Usage.log"), "SleepTime;" + startTime.ToString("yyyy-MM-dd HH:mm:ss") + ";" + endTime.ToString("yyyy-MM-dd HH:mm:ss") + Environment.NewLine);
         }
     }
 }

@@ -506,7 +506,7 @@ namespace SmartPower.Shared.Settings {
 
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
-                doc.Load(filePath);
+                doc.LoadXml(File.ReadAllText(filePath)); // read through File: Mono's XmlDocument.Load(path) turns the backslash into a folder
 
                 // enabled
                 XmlNode SmartPowerNode = doc.SelectSingleNode("/smartpower");

@@ -1,0 +1,7 @@
+namespace SmartPower.Shared.Settings
+{
+    internal interface ILicenseKeyProvider
+    {
+        string GetLicenseKey();
+    }
+}

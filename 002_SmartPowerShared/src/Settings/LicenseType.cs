@@ -1,0 +1,11 @@
+namespace SmartPower.Shared.Settings
+{
+    public enum LicenseType
+    {
+        Unknown,
+        Free,
+        CommercialFull,
+        CommercialLimited,
+        CommercialTrial
+    }
+}

@@ -1,0 +1,9 @@
+namespace SmartPower.Shared.Settings
+{
+    public enum TargetPowerStates
+    {
+        Suspend,
+        Hibernate,
+        Shutdown
+    }
+}
