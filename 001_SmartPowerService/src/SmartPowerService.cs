@@ -64,8 +64,10 @@ namespace SmartPower.Service
                 _probe.ReadNetworkInterfaces();
 
                 List<string> activeRules = new List<string>();
+                Schedule.DaysOfWeek today = Schedule.GetDay(DateTime.Now);
+                Time now = Time.Now;
 
-                if (_settings.StayOnForSchedules && _settings.Schedules.Any(x => (x.Days & Schedule.GetDay(DateTime.Now)) != 0 && x.StartTime <= Time.Now && Time.Now <= x.EndTime))
+                if (_settings.StayOnForSchedules && _settings.Schedules.Any(x => (x.Days & today) != 0 && x.StartTime <= now && now <= x.EndTime))
                     activeRules.Add("schedules");
 
                 if (_settings.StayOnForUsers && DateTime.Now.Subtract(_probe.LastUserInput).TotalMinutes < _settings.UserIdleTimeout)
