@@ -98,6 +98,22 @@ namespace SmartPower.Tests
         }
 
         [Fact]
+        public void OlderConfigurationFileWithoutNewerElementsLoads()
+        {
+            UserSettings.CreateProgramDataFolder();
+            File.WriteAllText(DataFile("Configuration.xml"), "<smartpower enabled=\"True\" target-power-state=\"Shutdown\" grace-time=\"5\" debug=\"False\">"
+                + "<schedules enabled=\"True\" /><clients enabled=\"True\"><client>127.0.0.1</client></clients>"
+                + "<network enabled=\"False\" adaptor=\"lo\" usage-minimum=\"0\" /><cpu enabled=\"False\" usage-minimum=\"10\" />"
+                + "<processes enabled=\"False\" /></smartpower>");
+
+            UserSettings settings = Load();
+
+            Assert.Equal(SettingsSource.File, settings.SettingsSource);
+            Assert.Equal(new[] { "127.0.0.1" }, settings.Clients);
+            Assert.True(settings.StayOnForUsers);
+        }
+
+        [Fact]
         public void BrokenConfigurationFileGivesTheDefaults()
         {
             UserSettings.CreateProgramDataFolder();

@@ -619,6 +619,7 @@ namespace SmartPower.Shared.Settings {
                 XmlNode stopStartServices = SmartPowerNode.SelectSingleNode("stop-start-services");
 
                 // stop start services
+                if (stopStartServices != null) // for backwards compatibility with versions without stop-start-services
                 foreach (XmlNode serviceNode in stopStartServices.SelectNodes("service"))
                 {
                     StopStartServices.Add(serviceNode.InnerText);
