@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using System.ServiceModel;
 namespace SmartPower.Service
 {
