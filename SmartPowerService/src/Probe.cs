@@ -149,7 +149,7 @@ namespace SmartPower.Service
             const int seconds = 3;
 
             float cpuCounter = 0;
-            float ramCounter = 0;
+            float cpuTotal = 0;
 
             using (PerformanceCounter pcCpuLoad = new PerformanceCounter("Processor", "% Processor Time", "_Total"))
             {
@@ -159,11 +159,11 @@ namespace SmartPower.Service
                 {
                     Thread.Sleep(1000);
                     cpuCounter = pcCpuLoad.NextValue();
-                    ramCounter += cpuCounter;
+                    cpuTotal += cpuCounter;
                     Debug(this, new DebugEventArgs("Sampled: " + cpuCounter.ToString() + "%"));
                 }
 
-                Int32 average = (Int32)Math.Round(ramCounter / seconds, 0);
+                Int32 average = (Int32)Math.Round(cpuTotal / seconds, 0);
                 Debug(this, new DebugEventArgs("Average value: " + average + "%"));
 
                 return (average > threshold);
