@@ -86,14 +86,14 @@ namespace SmartPower.Shared.Settings
                 if (value < 0 || value > 59)
                     throw new InvalidOperationException("Minutes must be between 0 and 59.");
 
-                int hours = (int)(this._totalMinutes / 60);
+                int hours = this._totalMinutes / 60;
                 this._totalMinutes = hours * 60 + value;
             }
         }
 
         public override string ToString()
         {
-            int hours = (int)this._totalMinutes / 60;
+            int hours = this._totalMinutes / 60;
             int minutes = this._totalMinutes % 60;
             return hours.ToString("00") + ":" + minutes.ToString("00");
         }
