@@ -415,7 +415,7 @@ namespace SmartPower.Shared.Settings {
                         NetworkInterfaces.Add(new NetworkInterface(true, networkInterface, (int)stayOnForNetworkUsageMinimum));
                     }
 
-                    StayOnForNetwork = StayOnForNetwork = NetworkInterfaces.Count > 0;
+                    StayOnForNetwork = NetworkInterfaces.Count > 0;
 
                 }
                 catch {
