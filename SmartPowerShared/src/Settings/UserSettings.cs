@@ -472,10 +472,10 @@ namespace SmartPower.Shared.Settings {
 
             // run program after resume
 
-            string runatresumeString = GetStringFromRegistry(policyKey, "RunAfterResume");
+            string runAfterResumeString = GetStringFromRegistry(policyKey, "RunAfterResume");
 
-            if (runatresumeString != null) {
-                this.RunAfterResume = runatresumeString;
+            if (runAfterResumeString != null) {
+                this.RunAfterResume = runAfterResumeString;
             }
 
             // debug
